@@ -634,14 +634,14 @@ namespace RomVault
         }
  
         /// <summary>
-        /// A backslash is added to both sides so that only whole path components match. Example:
+        /// A separator is added to both sides so that only whole path components match. Example:
         /// strPath "C:\A" matches the directory "C:\A\B" but not "C:\AB".
         /// </summary>
         public static void FindDir(string strPath, out bool PathFound)
         {
             for (int d = 0; d < Dats.Count; d++)
             {
-                if (Dats[d].Directory.Length  >= strPath.Length  && (Dats[d].Directory + "\\").Substring(0, strPath.Length + 1) == strPath + "\\")
+                if (Dats[d].Directory.Length  >= strPath.Length  && (Dats[d].Directory + Path.DirectorySeparatorChar).Substring(0, strPath.Length + 1) == strPath + Path.DirectorySeparatorChar)
                 {
                     PathFound = true;
                     return;

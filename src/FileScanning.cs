@@ -507,19 +507,19 @@ namespace RomVault
 					}
 					rGotStatus gs;
 					// Dat roms marked FromDatCollect or FromDatBad count as Correct. Other matched
-					// roms count as Got, or as InToSort in the ToSort dat.
+					// roms count as Incorrect, or as InToSort in the ToSort dat.
 					if (tRom.DatStatus == rDatStatus.FromDatCollect)
 						gs = rGotStatus.Correct;
 					else if (tRom.DatStatus == rDatStatus.FromDatBad)
 						gs = rGotStatus.Correct;
 					else
-						gs = (tGame.Dat.Name == "ToSort") ? rGotStatus.InToSort : rGotStatus.Got;
+						gs = (tGame.Dat.Name == "ToSort") ? rGotStatus.InToSort : rGotStatus.Incorrect;
 					tRom.GotStatus = gs;
 					tRom.ZipFileIndex = i;
 				}
 				else
 				{
-					rGotStatus gs = (tGame.Dat.Name == "ToSort") ? rGotStatus.InToSort : rGotStatus.Got;
+					rGotStatus gs = (tGame.Dat.Name == "ToSort") ? rGotStatus.InToSort : rGotStatus.Incorrect;
 					tRom = new Rom(ref tGame);
 					tRom.Name = zLocal.SFilename(i);
 					tRom.Size = zLocal.RUncompressedSize(i);

@@ -18,9 +18,9 @@ namespace RomVault
         /// Runs with a ProgressWindowFix as its state argument; any other argument leaves callback
         /// null and the first SetText throws.
         /// </summary>
-        public static void fixfiles(object status)
+        public static void fixfiles(object state)
         {
-            ProgressWindowFix callback = status as ProgressWindowFix;
+            ProgressWindowFix callback = state as ProgressWindowFix;
 
             List<cGame> fixGames = new List<cGame>();
             List<Rom> lstRomTableSortedCRC;

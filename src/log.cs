@@ -1,12 +1,16 @@
+using System;
+using System.IO;
+
 namespace RomVault
 {
     public static class log
     {
         /// <summary>
-        /// Has no body, so every log call in the fix does nothing.
+        /// Appends the line to RomVault.log, in the folder of the cache file.
         /// </summary>
         public static void writelog(string s)
         {
+            File.AppendAllText(Path.Combine(Path.GetDirectoryName(Settings.CacheFile), "RomVault.log"), s + Environment.NewLine);
         }
     }
 }

@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Windows.Forms;
+using ICSharpCode.SharpZipLib.Checksum;
+using ROMVault;
+using Xunit;
+using SZ = ICSharpCode.SharpZipLib.Zip;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RomVault.Tests
+{
+    /// <summary>
+    /// Each test lays out its own DAT, rom and ToSort folders and runs the jobs in their windows,
+    /// as the main window does, answering the scan's questions like a user.
+    /// </summary>
+    public class JobTests : IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "rvtest" + Guid.NewGuid().ToString("N"));
+
+        public JobTests()
+        {
+            Directory.CreateDirectory(root);
+            File.WriteAllLines(Path.Combine(root, "RomVault.cfg"), new[] { "CacheFile=RomVault.cache", "DatRoot=DatRoot", "DirMap=RomVault|RomRoot", "DirMap=ToSort|ToSort", "CompType=9" });
+            Settings.DirPathMap.Clear();
+            Settings.ReadSettings(Path.Combine(root, "RomVault.cfg"));
+            Database.OpenDB();
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
+        }
+
+        private string P(string rel)
+        {
+            return Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar));
+        }
+
+        private static string D(string dir)
+        {
+            return dir.Replace('/', Path.DirectorySeparatorChar);
+        }
+
+        private static byte[] Data(string file)
+        {
+            return Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat(file, 50)));
+        }
+
+        private static string Crc(string file)
+        {
+            Crc32 crc = new Crc32();
+            crc.Update(Data(file));
+            return crc.Value.ToString("x8");
+        }
+
+        private static string Rom(string file)
+        {
+            return "<rom name=\"" + file + "\" size=\"" + Data(file).Length + "\" crc=\"" + Crc(file).ToUpper() + "\"/>";
+        }
+
+        private void Dat(string rel, string name, string games)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(P(rel)));
+            File.WriteAllText(P(rel), "<?xml version=\"1.0\"?>\n<!DOCTYPE datafile PUBLIC \"-//Logiqx//DTD ROM Management Datafile//EN\" \"http://www.logiqx.com/Dats/datafile.dtd\">\n<datafile><header><name>" + name + "</name></header>" + games + "</datafile>");
+        }
+
+        private void Zip(string rel, params string[] files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(P(rel)));
+            using (SZ.ZipOutputStream zs = new SZ.ZipOutputStream(File.Create(P(rel))))
+            {
+                foreach (string file in files)
+                {
+                    SZ.ZipEntry e = new SZ.ZipEntry(file);
+                    e.CompressionMethod = SZ.CompressionMethod.Stored;
+                    zs.PutNextEntry(e);
+                    zs.Write(Data(file), 0, Data(file).Length);
+                }
+            }
+        }
+
+        /// <summary>
+        /// SetA's game1 has its two roms and one extra file, game2 lacks the same r1.bin; SetB
+        /// needs t1.bin, which lies in ToSort; two unknown files sit beside SetC's zip.
+        /// </summary>
+        private void Prepare()
+        {
+            Dat("DatRoot/Arcade/a.dat", "SetA", "<game name=\"game1\">" + Rom("r1.bin") + Rom("r2.bin") + "</game><game name=\"game2\">" + Rom("r1.bin") + Rom("r1.bin") + "<rom name=\"bad.bin\" size=\"5\" crc=\"12345678\" status=\"nodump\"/></game>");
+            Dat("DatRoot/Arcade/b.xml", "SetB", "<game name=\"bgame\">" + Rom("t1.bin") + "</game>");
+            Dat("DatRoot/Console/c.dat", "SetC", "<game name=\"cgame\">" + Rom("c1.bin") + "</game>");
+            Zip("RomRoot/Arcade/a/game1.zip", "r1.bin", "r2.bin", "extra.txt");
+            Zip("RomRoot/Console/cgame.zip", "c1.bin");
+            Zip("ToSort/stuff.zip", "t1.bin");
+            File.WriteAllText(P("RomRoot/Console/junk1.txt"), "junk");
+            File.WriteAllText(P("RomRoot/Console/junk2.txt"), "junk");
+            Run(new ProgressWindow(DatUpdate.UpdateDat), null);
+        }
+
+        /// <summary>
+        /// Shows the job's window modally, clicks answer in every question that comes up and
+        /// Close when Fix ROMs is done. Any other question fails the test, after it is closed.
+        /// </summary>
+        private static void Run(ProgressWindow w, string answer)
+        {
+            List<string> unexpected = new List<string>();
+            Timer t = new Timer();
+            t.Interval = 100;
+            t.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    Button b = Buttons(f).FirstOrDefault(x => x.Visible && (x.Text == answer || x.Text == "&Close"));
+                    if (b != null)
+                        f.BeginInvoke((MethodInvoker)b.PerformClick);
+                    else if (f != w && !(f is FrmMain) && f.Visible)
+                    {
+                        unexpected.Add(string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)));
+                        f.BeginInvoke((MethodInvoker)f.Close);
+                    }
+                }
+            };
+            t.Start();
+            w.ShowDialog();
+            t.Dispose();
+            w.Dispose();
+            Assert.Empty(unexpected);
+        }
+
+        private static IEnumerable<Button> Buttons(Control c)
+        {
+            return c.Controls.Cast<Control>().SelectMany(x => x is Button ? new[] { (Button)x } : Buttons(x));
+        }
+
+        private void ScanAndFindFixes()
+        {
+            Run(new ProgressWindow(s => FileScanning.DoScan(s, false)), "N&o to all");
+            Run(new ProgressWindow(FindFixes.scanroms), null);
+        }
+
+        private static Rom RomOf(int dat, string game, string rom)
+        {
+            return Database.Dats[dat].lGame.Single(g => g.Name == game).Roms.Single(r => r.Name == rom);
+        }
+
+        /// <summary>
+        /// The names in the zip, each entry tested for its CRC.
+        /// </summary>
+        private string[] ZipNames(string rel)
+        {
+            ROMVault.ZipFile z = new ROMVault.ZipFile();
+            Assert.Equal(ZipReturn.ZipGood, z.ZipFileOpenRead(P(rel)));
+            string[] names = new string[z.LocalFilesCount()];
+            for (int i = 0; i < names.Length; i++)
+            {
+                string md5, sha1;
+                Assert.Equal(ZipReturn.ZipGood, z.ZipFileTest(i, false, false, out md5, out sha1));
+                names[i] = z.SFilename(i);
+            }
+            z.ZipFileClose();
+            return names;
+        }
+
+        [Fact]
+        public void UpdateDats_ReadsEachDatIntoItsDirectoryAndRereadsOnlyChangedOnes()
+        {
+            Prepare();
+            Assert.Equal(new[] { "ToSort", "SetA", "SetB", "SetC" }, Database.Dats.Select(d => d.Name));
+            Assert.Equal(new[] { "ToSort", D("RomVault/Arcade/a"), D("RomVault/Arcade/b"), D("RomVault/Console") }, Database.Dats.Select(d => d.Directory));
+            Assert.Equal(3, Database.Dats[1].arrrGotStatus[(int)rGotStatus.Missing]);
+            Assert.Equal(1, Database.Dats[1].DuplicatesRemoved);
+            Rom bad = RomOf(1, "game2", "bad.bin");
+            Assert.Equal(rGotStatus.NotCollected, bad.GotStatus);
+            Assert.Equal("00000000", bad.Crc);
+            Assert.Equal(Crc("r1.bin"), RomOf(1, "game2", "r1.bin").Crc);
+
+            DatFile setA = Database.Dats[1];
+            DatFile setB = Database.Dats[2];
+            Dat("DatRoot/Arcade/b.xml", "SetB", "<game name=\"bgame2\">" + Rom("t1.bin") + "</game>");
+            File.SetLastWriteTime(P("DatRoot/Arcade/b.xml"), DateTime.Now.AddMinutes(1));
+            File.Delete(P("DatRoot/Console/c.dat"));
+            File.WriteAllText(P("DatRoot/broken.dat"), "<datafile>");
+            Run(new ProgressWindow(DatUpdate.UpdateDat), "OK");
+
+            Assert.Equal(new[] { "ToSort", "SetA", "SetB" }, Database.Dats.Select(d => d.Name));
+            Assert.Same(setA, Database.Dats[1]);
+            Assert.NotSame(setB, Database.Dats[2]);
+            Assert.Equal("bgame2", Database.Dats[2].lGame[0].Name);
+        }
+
+        [Fact]
+        public void ScanRoms_ListsEachZipsRomsAndMovesUnknownFilesOnYesToAll()
+        {
+            Prepare();
+            Run(new ProgressWindow(s => FileScanning.DoScan(s, false)), "Yes to &all");
+
+            Assert.True(File.Exists(P("ToSort/junk1.txt")));
+            Assert.True(File.Exists(P("ToSort/junk2.txt")));
+            int[] setA = Database.Dats[1].arrrGotStatus;
+            Assert.Equal(new[] { 2, 1, 1 }, new[] { setA[(int)rGotStatus.Correct], setA[(int)rGotStatus.Incorrect], setA[(int)rGotStatus.Missing] });
+            Assert.Equal(Crc("extra.txt"), RomOf(1, "game1", "extra.txt").Crc);
+            Assert.Equal(rGotStatus.ToSort, RomOf(0, "stuff", "t1.bin").GotStatus);
+        }
+
+        [Fact]
+        public void FindFixes_MarksWhatFixRomsMovesCopiesAndDeletes()
+        {
+            Prepare();
+            ScanAndFindFixes();
+
+            Assert.True(File.Exists(P("RomRoot/Console/junk1.txt")));
+            Assert.Equal(rGotStatus.MoveOutToSort, RomOf(1, "game1", "extra.txt").GotStatus);
+            Assert.Equal(rGotStatus.CanBeFixed, RomOf(1, "game2", "r1.bin").GotStatus);
+            Assert.Equal(rGotStatus.OneNeeded, RomOf(0, "stuff", "t1.bin").GotStatus);
+            Assert.Equal(rGotStatus.CanBeFixed, RomOf(2, "bgame", "t1.bin").GotStatus);
+        }
+
+        [Fact]
+        public void FixRoms_RebuildsTheZipsMovesExtraFilesToToSortAndLogsIt()
+        {
+            Prepare();
+            ScanAndFindFixes();
+            Run(new ProgressWindowFix(FixFiles.fixfiles), null);
+
+            Assert.Equal(new[] { "r1.bin", "r2.bin" }, ZipNames("RomRoot/Arcade/a/game1.zip"));
+            Assert.Equal(new[] { "r1.bin" }, ZipNames("RomRoot/Arcade/a/game2.zip"));
+            Assert.Equal(new[] { "t1.bin" }, ZipNames("RomRoot/Arcade/b/bgame.zip"));
+            Assert.Equal(new[] { "extra.txt" }, ZipNames("ToSort/game1.zip"));
+            Assert.False(File.Exists(P("ToSort/stuff.zip")));
+            Assert.Equal(3, Database.Dats[1].arrrGotStatus[(int)rGotStatus.Correct]);
+            Assert.Contains("MoveOutToSort : Adding to Zip file : extra.txt", File.ReadAllText(P("RomVault.log")));
+        }
+
+        [Fact]
+        public void MainWindow_KeepsAnUntickAndRefusesToTickADisabledDat()
+        {
+            Prepare();
+            Database.Dats[2].Selected = DatSelect.Disabled;
+            using (FrmMain f = new FrmMain())
+            {
+                f.Show();
+                ListView lv = f.Controls.OfType<ListView>().Single();
+                lv.Items[3].Checked = false;
+                lv.Items[2].Checked = true;
+            }
+            Assert.Equal(DatSelect.Disabled, Database.Dats[2].Selected);
+
+            Database.OpenDB();
+            Database.ReadCache();
+            Assert.Equal(new[] { DatSelect.Selected, DatSelect.Selected, DatSelect.Selected, DatSelect.UnSelected }, Database.Dats.Select(d => d.Selected).ToArray());
+        }
+
+        [Fact]
+        public void ZipFileTest_ReportsDamagedDataAndGivesHashesInLowerCase()
+        {
+            Zip("t.zip", "r1.bin", "r2.bin");
+            ROMVault.ZipFile z = new ROMVault.ZipFile();
+            Assert.Equal(ZipReturn.ZipGood, z.ZipFileOpenRead(P("t.zip")));
+            string md5, sha1;
+            Assert.Equal(ZipReturn.ZipGood, z.ZipFileTest(0, true, true, out md5, out sha1));
+            Assert.Equal(BitConverter.ToString(MD5.Create().ComputeHash(Data("r1.bin"))).Replace("-", "").ToLower(), md5);
+            Assert.Equal(BitConverter.ToString(SHA1.Create().ComputeHash(Data("r1.bin"))).Replace("-", "").ToLower(), sha1);
+            z.ZipFileClose();
+
+            byte[] bytes = File.ReadAllBytes(P("t.zip"));
+            int at = Encoding.ASCII.GetString(bytes).IndexOf("r2.binr2.bin");
+            bytes[at] = (byte)'x';
+            File.WriteAllBytes(P("t.zip"), bytes);
+            Assert.Equal(ZipReturn.ZipGood, z.ZipFileOpenRead(P("t.zip")));
+            Assert.Equal(ZipReturn.ZipCRCDecodeError, z.ZipFileTest(1, false, false, out md5, out sha1));
+            z.ZipFileClose();
+
+            File.WriteAllText(P("t.zip"), "not a zip");
+            Assert.Equal(ZipReturn.ZipCentralDirError, z.ZipFileOpenRead(P("t.zip")));
+        }
+
+        [Fact]
+        public void FindDir_MatchesWholeFolderNamesOnly()
+        {
+            Prepare();
+            bool found;
+            Database.FindDir(D("RomVault/Arcade"), out found);
+            Assert.True(found);
+            Database.FindDir(D("RomVault/Arc"), out found);
+            Assert.False(found);
+        }
+    }
+}
