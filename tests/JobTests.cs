@@ -267,7 +267,7 @@ namespace RomVault.Tests
             z.ZipFileClose();
 
             byte[] bytes = File.ReadAllBytes(P("t.zip"));
-            int at = Encoding.ASCII.GetString(bytes).IndexOf("r2.binr2.bin");
+            int at = Encoding.ASCII.GetString(bytes).IndexOf("r2.binr2.binr2.bin") + 10;
             bytes[at] = (byte)'x';
             File.WriteAllBytes(P("t.zip"), bytes);
             Assert.Equal(ZipReturn.ZipGood, z.ZipFileOpenRead(P("t.zip")));
