@@ -129,8 +129,8 @@ namespace ROMVault
             }
 
             Crc32 crc = new Crc32();
-            HashAlgorithm md5 = System.Security.Cryptography.MD5.Create();
-            HashAlgorithm sha1 = System.Security.Cryptography.SHA1.Create();
+            HashAlgorithm md5 = testMD5 ? System.Security.Cryptography.MD5.Create() : null;
+            HashAlgorithm sha1 = testSHA1 ? System.Security.Cryptography.SHA1.Create() : null;
             byte[] buffer = new byte[65536];
             try
             {
@@ -138,8 +138,8 @@ namespace ROMVault
                 while ((n = sIn.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     crc.Update(new ArraySegment<byte>(buffer, 0, n));
-                    md5.TransformBlock(buffer, 0, n, null, 0);
-                    sha1.TransformBlock(buffer, 0, n, null, 0);
+                    if (testMD5) md5.TransformBlock(buffer, 0, n, null, 0);
+                    if (testSHA1) sha1.TransformBlock(buffer, 0, n, null, 0);
                 }
             }
             catch (Exception)
@@ -152,11 +152,15 @@ namespace ROMVault
             }
             if ((uint)crc.Value != Rcrc32(i)) return ZipReturn.ZipCRCDecodeError;
 
-            md5.TransformFinalBlock(buffer, 0, 0);
-            sha1.TransformFinalBlock(buffer, 0, 0);
-            if (testMD5) MD5 = BitConverter.ToString(md5.Hash).Replace("-", "").ToLower();
-            if (testSHA1) SHA1 = BitConverter.ToString(sha1.Hash).Replace("-", "").ToLower();
+            if (testMD5) MD5 = Hex(md5);
+            if (testSHA1) SHA1 = Hex(sha1);
             return ZipReturn.ZipGood;
+        }
+
+        private static string Hex(HashAlgorithm hash)
+        {
+            hash.TransformFinalBlock(new byte[0], 0, 0);
+            return BitConverter.ToString(hash.Hash).Replace("-", "").ToLower();
         }
 
         public void ZipFileCreate(string filename)
