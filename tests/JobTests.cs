@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
@@ -98,15 +99,17 @@ namespace RomVault.Tests
             Zip("ToSort/stuff.zip", "t1.bin");
             File.WriteAllText(P("RomRoot/Console/junk1.txt"), "junk");
             File.WriteAllText(P("RomRoot/Console/junk2.txt"), "junk");
-            Run(new ProgressWindow(DatUpdate.UpdateDat), null);
+            Run(new ProgressWindow(DatUpdate.UpdateDat));
         }
 
         /// <summary>
-        /// Shows the job's window modally, clicks answer in every question that comes up and
-        /// Close when Fix ROMs is done. Any other question fails the test, after it is closed.
+        /// Shows the job's window modally, clicks one of the answers in every question that comes up
+        /// and Close when Fix ROMs is done. Any other question fails the test, after it is closed.
+        /// Gives the text of each question it answered.
         /// </summary>
-        private static void Run(ProgressWindow w, string answer)
+        private static List<string> Run(ProgressWindow w, params string[] answers)
         {
+            Dictionary<Form, string> answered = new Dictionary<Form, string>();
             List<string> unexpected = new List<string>();
             Timer t = new Timer();
             t.Interval = 100;
@@ -114,12 +117,15 @@ namespace RomVault.Tests
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    Button b = Buttons(f).FirstOrDefault(x => x.Visible && (x.Text == answer || x.Text == "&Close"));
+                    Button b = Buttons(f).FirstOrDefault(x => x.Visible && (answers.Contains(x.Text) || x.Text == "&Close"));
                     if (b != null)
+                    {
+                        if (f != w) answered[f] = Message(f);
                         f.BeginInvoke((MethodInvoker)b.PerformClick);
+                    }
                     else if (f != w && !(f is FrmMain) && f.Visible)
                     {
-                        unexpected.Add(string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)));
+                        unexpected.Add(Message(f));
                         f.BeginInvoke((MethodInvoker)f.Close);
                     }
                 }
@@ -129,6 +135,16 @@ namespace RomVault.Tests
             t.Dispose();
             w.Dispose();
             Assert.Empty(unexpected);
+            return answered.Values.ToList();
+        }
+
+        /// <summary>
+        /// The text of a question: Mono's message box keeps it in a private field, other windows in their controls.
+        /// </summary>
+        private static string Message(Form f)
+        {
+            FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+            return text != null ? (string)text.GetValue(f) : string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text));
         }
 
         private static IEnumerable<Button> Buttons(Control c)
@@ -139,7 +155,7 @@ namespace RomVault.Tests
         private void ScanAndFindFixes()
         {
             Run(new ProgressWindow(s => FileScanning.DoScan(s, false)), "N&o to all");
-            Run(new ProgressWindow(FindFixes.scanroms), null);
+            Run(new ProgressWindow(FindFixes.scanroms));
         }
 
         private static Rom RomOf(int dat, string game, string rom)
@@ -224,7 +240,7 @@ namespace RomVault.Tests
         {
             Prepare();
             ScanAndFindFixes();
-            Run(new ProgressWindowFix(FixFiles.fixfiles), null);
+            Run(new ProgressWindowFix(FixFiles.fixfiles));
 
             Assert.Equal(new[] { "r1.bin", "r2.bin" }, ZipNames("RomRoot/Arcade/a/game1.zip"));
             Assert.Equal(new[] { "r1.bin" }, ZipNames("RomRoot/Arcade/a/game2.zip"));
@@ -235,23 +251,67 @@ namespace RomVault.Tests
             Assert.Contains("MoveOutToSort : Adding to Zip file : extra.txt", File.ReadAllText(P("RomVault.log")));
         }
 
-        [Fact]
-        public void MainWindow_KeepsAnUntickAndRefusesToTickADisabledDat()
+        private FrmMain ShowMain()
         {
             Prepare();
             Database.Dats[2].Selected = DatSelect.Disabled;
-            using (FrmMain f = new FrmMain())
+            FrmMain f = new FrmMain();
+            f.Show();
+            return f;
+        }
+
+        private static DatSelect[] Selection()
+        {
+            return Database.Dats.Select(d => d.Selected).ToArray();
+        }
+
+        private static void Reopen()
+        {
+            Database.OpenDB();
+            Database.ReadCache();
+        }
+
+        [Fact]
+        public void MainWindow_KeepsAnUntickAndRefusesToTickADisabledDat()
+        {
+            using (FrmMain f = ShowMain())
             {
-                f.Show();
                 ListView lv = f.Controls.OfType<ListView>().Single();
                 lv.Items[3].Checked = false;
                 lv.Items[2].Checked = true;
             }
             Assert.Equal(DatSelect.Disabled, Database.Dats[2].Selected);
 
-            Database.OpenDB();
-            Database.ReadCache();
-            Assert.Equal(new[] { DatSelect.Selected, DatSelect.Selected, DatSelect.Selected, DatSelect.UnSelected }, Database.Dats.Select(d => d.Selected).ToArray());
+            Reopen();
+            Assert.Equal(new[] { DatSelect.Selected, DatSelect.Selected, DatSelect.Selected, DatSelect.UnSelected }, Selection());
+        }
+
+        [Fact]
+        public void MainWindow_SelectAllAndNoneSetEveryDatButADisabledOneAndKeepIt()
+        {
+            using (FrmMain f = ShowMain())
+            {
+                Buttons(f).Single(b => b.Text == "Select &none").PerformClick();
+                Reopen();
+                Assert.Equal(new[] { DatSelect.UnSelected, DatSelect.UnSelected, DatSelect.Disabled, DatSelect.UnSelected }, Selection());
+
+                Buttons(f).Single(b => b.Text == "Select &all").PerformClick();
+                Reopen();
+                Assert.Equal(new[] { DatSelect.Selected, DatSelect.Selected, DatSelect.Disabled, DatSelect.Selected }, Selection());
+            }
+        }
+
+        [Fact]
+        public void DeepScan_ReportsARomWhoseDataNoLongerMatchesItsCrc()
+        {
+            Prepare();
+            byte[] bytes = File.ReadAllBytes(P("RomRoot/Console/cgame.zip"));
+            bytes[Encoding.ASCII.GetString(bytes).IndexOf("c1.binc1.bin") + 3] = (byte)'x';
+            File.WriteAllBytes(P("RomRoot/Console/cgame.zip"), bytes);
+
+            // Scan ROMs trusts the zip's directory: a CRC message there would be an unexpected question.
+            Run(new ProgressWindow(s => FileScanning.DoScan(s, false)), "N&o to all");
+            Assert.Contains("CRC Error found " + P("RomRoot/Console/cgame.zip") + ",c1.bin", Run(new ProgressWindow(s => FileScanning.DoScan(s, true)), "N&o to all", "OK"));
         }
 
         [Fact]
