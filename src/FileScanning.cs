@@ -300,10 +300,10 @@ namespace RomVault
 
 				if (Diff == 0)
 				{
-					// Names that are equal apart from case mark the game Corrupt rather than
-					// Correct.
+					// Names that are equal apart from case mark the game Rename, so that Fix ROMs
+					// gives the zip the set's name.
 					int CaseDiff = tGame.Name.CompareTo(tFile.Name);
-					gGotStatus gs = (CaseDiff == 0) ? gGotStatus.Correct : gGotStatus.Corrupt;
+					gGotStatus gs = (CaseDiff == 0) ? gGotStatus.Correct : gGotStatus.Rename;
 					// Zips are reopened only on a deep scan or when the stored timestamp string
 					// differs from the file's; otherwise rom statuses from earlier scans stay.
 					if (deepScan || (tFile.LastWriteTime != tGame.TimeStamp))
@@ -643,9 +643,8 @@ namespace RomVault
 								}
 								else
 								{
-									// Here the total minus one is passed on every prompt, not the
-									// number left.
-									f.frmSet("Unknown file found " + badFiles[i].FullName + " Should this file be moved to ToSort?", badFiles.Count - 1);
+									// The number of files still left after this one.
+									f.frmSet("Unknown file found " + badFiles[i].FullName + " Should this file be moved to ToSort?", badFiles.Count - 1 - i);
 								}
 							}
 							if (f.res)
@@ -708,9 +707,10 @@ namespace RomVault
 			// if there is already a file there then we need to find a different file name to use the move to
 			if (File.Exists(destFilename))
 			{
-				// An existing "x.zip" becomes "x(1).zip", then "x(2).zip"; without a dot the
-				// number is simply appended, as in "x1".
+				// An existing "x.zip" becomes "x(1).zip", then "x(2).zip"; without a dot in the
+				// file name the number is simply appended, as in "x1".
 				int iDir = destFilename.LastIndexOf('.');
+				if (iDir < destFilename.LastIndexOf(Path.DirectorySeparatorChar)) iDir = -1;
 				string fBase, fExt;
 				if (iDir == -1)
 				{

@@ -242,7 +242,7 @@ namespace RomVault
                                                     //MoveToSort -> Delete
                                                     for (int l = 0; l < length; l++)
                                                     {
-                                                        // This is the ToSort status, not MoveToSort. It
+                                                        // ToSort and MoveToSort are one status. It
                                                         // becomes Delete because a Got copy already holds
                                                         // this data.
                                                         if (strGot[l] == rGotStatus.ToSort)

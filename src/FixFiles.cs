@@ -64,10 +64,10 @@ namespace RomVault
                     {
                         //this is for the rename of zips to corrected zip file names
                         string destName = Path.Combine(Database.GetDirForRoms(lDat.Directory), tGame.Name + ".zip");
+                        // The zip on disk has the set's name in another case.
+                        string srcName = Array.Find(Directory.GetFiles(Path.GetDirectoryName(destName)), f => f.ToLower() == destName.ToLower());
                         log.writelog("Renaming : " + destName);
-                            // Source and destination are the same path, so the file stays where it
-                            // is; only the status change below has an effect.
-                            File.Move(destName, destName);
+                            File.Move(srcName, destName);
                         tGame.GotStatus = gGotStatus.Correct;
                     }
 

@@ -21,7 +21,7 @@ namespace RomVault.Tests
     /// </summary>
     public class JobTests : IDisposable
     {
-        private readonly string root = Path.Combine(Path.GetTempPath(), "rvtest" + Guid.NewGuid().ToString("N"));
+        private readonly string root = Path.Combine(Path.GetTempPath(), "rv.test" + Guid.NewGuid().ToString("N"));
 
         public JobTests()
         {
@@ -105,16 +105,23 @@ namespace RomVault.Tests
         /// <summary>
         /// Shows the job's window modally, clicks one of the answers in every question that comes up
         /// and Close when Fix ROMs is done. Any other question fails the test, after it is closed.
-        /// Gives the text of each question it answered.
+        /// Gives the text of each question it answered. A job still running after a minute, one whose
+        /// thread died for one, is closed and fails the test.
         /// </summary>
         private static List<string> Run(ProgressWindow w, params string[] answers)
         {
             Dictionary<Form, string> answered = new Dictionary<Form, string>();
             List<string> unexpected = new List<string>();
+            DateTime deadline = DateTime.Now.AddMinutes(1);
             Timer t = new Timer();
             t.Interval = 100;
             t.Tick += delegate
             {
+                if (DateTime.Now > deadline)
+                {
+                    unexpected.Add("the job did not end");
+                    w.BeginInvoke((MethodInvoker)w.Close);
+                }
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 {
                     Button b = Buttons(f).FirstOrDefault(x => x.Visible && (answers.Contains(x.Text) || x.Text == "&Close"));
@@ -212,9 +219,12 @@ namespace RomVault.Tests
         public void ScanRoms_ListsEachZipsRomsAndMovesUnknownFilesOnYesToAll()
         {
             Prepare();
+            File.WriteAllText(P("RomRoot/Console/junkfile"), "new");
+            File.WriteAllText(P("ToSort/junkfile"), "old");
             Run(new ProgressWindow(s => FileScanning.DoScan(s, false)), "Yes to &all");
 
             Assert.True(File.Exists(P("ToSort/junk1.txt")));
+            Assert.Equal("new", File.ReadAllText(P("ToSort/junkfile1")));
             Assert.True(File.Exists(P("ToSort/junk2.txt")));
             int[] setA = Database.Dats[1].arrrGotStatus;
             Assert.Equal(new[] { 2, 1, 1 }, new[] { setA[(int)rGotStatus.Correct], setA[(int)rGotStatus.Incorrect], setA[(int)rGotStatus.Missing] });
@@ -239,6 +249,7 @@ namespace RomVault.Tests
         public void FixRoms_RebuildsTheZipsMovesExtraFilesToToSortAndLogsIt()
         {
             Prepare();
+            File.Move(P("RomRoot/Console/cgame.zip"), P("RomRoot/Console/CGame.zip"));
             ScanAndFindFixes();
             Run(new ProgressWindowFix(FixFiles.fixfiles));
 
@@ -246,6 +257,7 @@ namespace RomVault.Tests
             Assert.Equal(new[] { "r1.bin" }, ZipNames("RomRoot/Arcade/a/game2.zip"));
             Assert.Equal(new[] { "t1.bin" }, ZipNames("RomRoot/Arcade/b/bgame.zip"));
             Assert.Equal(new[] { "extra.txt" }, ZipNames("ToSort/game1.zip"));
+            Assert.Equal(new[] { "cgame.zip" }, Directory.GetFiles(P("RomRoot/Console"), "*.zip").Select(Path.GetFileName));
             Assert.False(File.Exists(P("ToSort/stuff.zip")));
             Assert.Equal(3, Database.Dats[1].arrrGotStatus[(int)rGotStatus.Correct]);
             Assert.Contains("MoveOutToSort : Adding to Zip file : extra.txt", File.ReadAllText(P("RomVault.log")));
