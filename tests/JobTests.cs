@@ -105,8 +105,8 @@ namespace RomVault.Tests
         /// <summary>
         /// Shows the job's window modally, clicks one of the answers in every question that comes up
         /// and Close when Fix ROMs is done. Any other question fails the test, after it is closed.
-        /// Gives the text of each question it answered. A job still running after a minute, one whose
-        /// thread died for one, is closed and fails the test.
+        /// Gives the text of each question it answered. A job that has not ended after a minute (its
+        /// thread died, say) is closed and fails the test.
         /// </summary>
         private static List<string> Run(ProgressWindow w, params string[] answers)
         {
