@@ -139,7 +139,7 @@ namespace RomVault
 
         /// <summary>
         /// Reads one dat in exactly the field order of writeDat. Empty strings come back as "" and
-        /// not as null, because fn turned nulls into "" on save.
+        /// not as null, because EmptyIfNull turned nulls into "" on save.
         /// </summary>
         private static void readDat(BinaryReader BR)
         {
@@ -263,20 +263,20 @@ namespace RomVault
         
         private static void writeDat(BinaryWriter BW,ref DatFile tDat)
         {
-            BW.Write(fn(tDat.Filename));
-            BW.Write(fn(tDat.FullName));
-            BW.Write(fn(tDat.Directory));
+            BW.Write(EmptyIfNull(tDat.Filename));
+            BW.Write(EmptyIfNull(tDat.FullName));
+            BW.Write(EmptyIfNull(tDat.Directory));
             BW.Write(tDat.dirAdd);
-            BW.Write(fn(tDat.TimeStamp));
-            BW.Write(fn(tDat.Name));
-            BW.Write(fn(tDat.Description));
-            BW.Write(fn(tDat.Category));
-            BW.Write(fn(tDat.Version));
-            BW.Write(fn(tDat.Date));
-            BW.Write(fn(tDat.Author));
-            BW.Write(fn(tDat.Email));
-            BW.Write(fn(tDat.HomePage));
-            BW.Write(fn(tDat.URL));
+            BW.Write(EmptyIfNull(tDat.TimeStamp));
+            BW.Write(EmptyIfNull(tDat.Name));
+            BW.Write(EmptyIfNull(tDat.Description));
+            BW.Write(EmptyIfNull(tDat.Category));
+            BW.Write(EmptyIfNull(tDat.Version));
+            BW.Write(EmptyIfNull(tDat.Date));
+            BW.Write(EmptyIfNull(tDat.Author));
+            BW.Write(EmptyIfNull(tDat.Email));
+            BW.Write(EmptyIfNull(tDat.HomePage));
+            BW.Write(EmptyIfNull(tDat.URL));
             BW.Write(tDat.DuplicatesRemoved);
 
             int gameCount = tDat.lGame.Count;
@@ -291,18 +291,18 @@ namespace RomVault
 
         private static void writeGame(BinaryWriter BW,ref cGame tGame)
         {
-            BW.Write(fn(tGame.Name));
-            BW.Write(fn(tGame.SourceFile));
+            BW.Write(EmptyIfNull(tGame.Name));
+            BW.Write(EmptyIfNull(tGame.SourceFile));
             BW.Write(tGame.IsBios);
-            BW.Write(fn(tGame.CloneOf));
-            BW.Write(fn(tGame.RomOf));
-            BW.Write(fn(tGame.SampleOf));
-            BW.Write(fn(tGame.Board));
-            BW.Write(fn(tGame.Description));
-            BW.Write(fn(tGame.Year));
-            BW.Write(fn(tGame.Manufacturer));
+            BW.Write(EmptyIfNull(tGame.CloneOf));
+            BW.Write(EmptyIfNull(tGame.RomOf));
+            BW.Write(EmptyIfNull(tGame.SampleOf));
+            BW.Write(EmptyIfNull(tGame.Board));
+            BW.Write(EmptyIfNull(tGame.Description));
+            BW.Write(EmptyIfNull(tGame.Year));
+            BW.Write(EmptyIfNull(tGame.Manufacturer));
             BW.Write((int)tGame.GotStatus);
-            BW.Write(fn(tGame.TimeStamp));
+            BW.Write(EmptyIfNull(tGame.TimeStamp));
             BW.Write(tGame.IsTorrentZip);            
             
             int romCount = tGame.Roms.Count;
@@ -316,13 +316,13 @@ namespace RomVault
 
         private static void writeRom(BinaryWriter BW,ref Rom tRom)
         {     
-            BW.Write(fn(tRom.Name));
+            BW.Write(EmptyIfNull(tRom.Name));
             BW.Write(tRom.Size);
-            BW.Write(fn(tRom.Crc));
-            BW.Write(fn(tRom.Sha1));
-            BW.Write(fn(tRom.Md5));
-            BW.Write(fn(tRom.Merge));
-            BW.Write(fn(tRom.Status));
+            BW.Write(EmptyIfNull(tRom.Crc));
+            BW.Write(EmptyIfNull(tRom.Sha1));
+            BW.Write(EmptyIfNull(tRom.Md5));
+            BW.Write(EmptyIfNull(tRom.Merge));
+            BW.Write(EmptyIfNull(tRom.Status));
             BW.Write((int)tRom.DatStatus);
             BW.Write((int)tRom.GotStatus);
             BW.Write(tRom.ZipFileIndex);
@@ -331,7 +331,7 @@ namespace RomVault
         /// <summary>
         /// BinaryWriter.Write(string) throws on null, so unset string fields are stored as "".
         /// </summary>
-        private static String fn(string v)
+        private static String EmptyIfNull(string v)
         {
             if (v == null) return "";
             return v;
