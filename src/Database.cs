@@ -609,16 +609,16 @@ namespace RomVault
         
         /// <summary>
         /// Walks backwards because roms may be removed. Unless All is set, only roms whose
-        /// GotStatus is still 0 are touched. A rom whose DatStatus is 0 is removed outright, and
+        /// GotStatus is still UnScanned are touched. A NotFromDat rom is removed outright, and
         /// the other dat states get their starting GotStatus.
         /// </summary>
         public static void RomSetGotStatus(ref cGame tGame,bool All)
         {
             for (int r = tGame.Roms.Count - 1; r >= 0; r--)
             {
-                if (All || (int)tGame.Roms[r].GotStatus == 0)
+                if (All || tGame.Roms[r].GotStatus == rGotStatus.UnScanned)
                 {
-                    if ((int)tGame.Roms[r].DatStatus == 0)
+                    if (tGame.Roms[r].DatStatus == rDatStatus.NotFromDat)
                         tGame.Roms.RemoveAt(r);
                     else if (tGame.Roms[r].DatStatus == rDatStatus.FromDatMerged)
                         tGame.Roms[r].GotStatus=rGotStatus.NotCollected;
