@@ -113,10 +113,7 @@ namespace RomVault
             }
             else
             {
-                // This value is overwritten straight away by the count stored in the file.
-                int tDatListCount = Dats.Count;
-
-                tDatListCount = BR.ReadInt32();
+                int tDatListCount = BR.ReadInt32();
                 for (int i = 0; i < tDatListCount; i++)
                 {
                     readDat(BR);
@@ -160,8 +157,7 @@ namespace RomVault
             tDat.HomePage = BR.ReadString();
             tDat.URL = BR.ReadString();
             tDat.DuplicatesRemoved = BR.ReadInt32();
-            int gameCount = 0;
-            gameCount = BR.ReadInt32();
+            int gameCount = BR.ReadInt32();
             for (int g = 0; g < gameCount; g++)
             {
                 readGame(BR, ref tDat);
@@ -191,8 +187,7 @@ namespace RomVault
             tGame.TimeStamp = BR.ReadString();
             tGame.IsTorrentZip = BR.ReadBoolean();            
                         
-            int romCount = 0;
-            romCount = BR.ReadInt32();
+            int romCount = BR.ReadInt32();
             for (int g = 0; g < romCount; g++)             
             {
                 readRom(BR, ref tGame);

@@ -174,8 +174,7 @@ namespace RomVault
             // would throw IndexOutOfRange.
             uint[] nGots = new uint[12];
             int n = 0;
-            List<Rom> ltmpTable = tGame.Roms;
-            foreach (Rom tr in ltmpTable)
+            foreach (Rom tr in tGame.Roms)
             {
                 nGots[(int)tr.GotStatus]++;
                 n++;
